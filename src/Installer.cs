@@ -177,7 +177,7 @@ namespace Cymebex.XContent
             return h;
         }
 
-        private static void PutBE32(byte[] b, int o, uint v)
+        internal static void PutBE32(byte[] b, int o, uint v)
         {
             b[o] = (byte)(v >> 24);
             b[o + 1] = (byte)(v >> 16);

@@ -61,7 +61,7 @@ namespace Cymebex.XContent
             long headerSize = BE32(head, 0x0340);
             ContentType = BE32(head, 0x0344);
             TitleId = BE32(head, 0x0360);
-            if (BE32(head, 0x0391) != 0)
+            if (BE32(head, 0x03A9) != 0)
                 throw new InvalidDataException("SVOD packages are not supported");
 
             byte volFlags = head[0x037B];
