@@ -29,7 +29,6 @@ namespace Cymebex.XContent.Tests
         private int[] _next;
         private int _used;
 
-        public string Magic = "LIVE";
         public uint ContentType = 2;
         public uint TitleId = Installer.GameTitleId;
         public uint DescriptorType;
@@ -96,7 +95,7 @@ namespace Cymebex.XContent.Tests
                 : Tables(1, true, n => n < level0.Length ? level0[n].Record() : null)[0];
 
             byte[] head = new byte[0xA000];
-            Encoding.ASCII.GetBytes(Magic, 0, 4, head, 0);
+            Encoding.ASCII.GetBytes("LIVE", 0, 4, head, 0);
             Installer.PutBE32(head, 0x340, 0x971A);
             Installer.PutBE32(head, 0x344, ContentType);
             Installer.PutBE32(head, 0x360, TitleId);
