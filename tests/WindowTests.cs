@@ -54,16 +54,16 @@ namespace Cymebex.XContent.Tests
                 Pump();
 
                 Assert.Equal("Found 6 package(s), 3 new. Tick what you want and press Install.", status.Text);
-                Assert.Equal(new[] { "Ready", "Ready", "Skipped: for another game (4D5307E6)", "Ready",
-                                     "Unreadable: file too small to be a package", "Skipped: unsupported content type 00090000" },
-                             Statuses(list));
+                string other = "Skipped: for another game (4D5307E6)", tiny = "Unreadable: file too small to be a package",
+                       video = "Skipped: unsupported content type 00090000", again = "Already installed (tick to reinstall)";
+                Assert.Equal(new[] { "Ready", "Ready", other, "Ready", tiny, video }, Statuses(list));
                 Assert.Equal("Classic kits", list.Items[1].Text);
                 Assert.Equal("Squads (save)", list.Items[3].SubItems[1].Text);
 
                 Field<Button>(form, "_install").PerformClick();
                 Assert.Equal(new[] { "Error: bad block chain for a.bin: 904 bytes missing, 1/2 blocks", "Installed (2 files)",
-                                     "Installed (1 files)" },
-                             new[] { list.Items[0].SubItems[3].Text, list.Items[1].SubItems[3].Text, list.Items[3].SubItems[3].Text });
+                                     other, "Installed (1 files)", tiny, video },
+                             Statuses(list));
                 Assert.Equal("Installed 2 package(s), 1 failed. DLC loads automatically when the game starts. "
                              + "Load the squads from the game's squad menu.", status.Text);
                 Assert.True(File.Exists(Path.Combine(root, "0000000000000000", "454108E4", "00000002", "kits.dlc", "kit", "a.bin")));
@@ -73,16 +73,14 @@ namespace Cymebex.XContent.Tests
                 Pump();
                 list.Focus();
                 Pump();
-                Assert.Equal("Already installed (tick to reinstall)", list.Items[1].SubItems[3].Text);
-                Assert.Equal("Already installed (tick to reinstall)", list.Items[3].SubItems[3].Text);
-                Assert.Equal("Ready", list.Items[0].SubItems[3].Text);
+                Assert.Equal(new[] { "Ready", again, other, again, tiny, video }, Statuses(list));
 
                 rootBox.Focus();
                 Pump();
                 rootBox.Text = NewFolder();
                 list.Focus();
                 Pump();
-                Assert.Equal(new[] { "Ready", "Ready" }, new[] { list.Items[1].SubItems[3].Text, list.Items[3].SubItems[3].Text });
+                Assert.Equal(new[] { "Ready", "Ready", other, "Ready", tiny, video }, Statuses(list));
             }
         }
     }
