@@ -22,6 +22,7 @@ namespace Cymebex.XContent
         private readonly Button _install;
         private readonly Label _status;
         private readonly List<string> _paths = new List<string>();
+        private string _scannedRoot;
 
         public MainForm(string initialSource)
         {
@@ -105,9 +106,10 @@ namespace Cymebex.XContent
                                               dstBrowse, _list, _status, _install });
 
             _source.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) Scan(); };
-            // Leaving the save-folder box rescans only after a scan has run, so each status
-            // matches the folder now entered.
-            _root.Leave += delegate { if (_paths.Count > 0) Scan(); };
+            // Leaving the save-folder box rescans only after a scan has run, and only when the
+            // folder differs from the one scanned against, so each status matches the folder now
+            // entered and the user's ticks stay otherwise.
+            _root.Leave += delegate { if (_paths.Count > 0 && _root.Text != _scannedRoot) Scan(); };
 
             if (!string.IsNullOrEmpty(initialSource))
             {
@@ -179,6 +181,7 @@ namespace Cymebex.XContent
             if (src.Length == 0)
                 return;
             string dst = _root.Text.Trim().Trim('"');
+            _scannedRoot = _root.Text;
 
             Cursor = Cursors.WaitCursor;
             try

@@ -47,42 +47,52 @@ namespace Cymebex.XContent
             Path = path;
             _file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-            // The buffer covers every fixed header field read below. Files down to 0x1700 bytes
-            // are accepted, and the part of the buffer they do not fill stays zero.
-            byte[] head = new byte[0x971A];
-            int got = ReadFully(_file, 0, head, head.Length);
-            if (got < 0x1700)
-                throw new InvalidDataException("file too small to be a package");
+            // A package refused here has no owner to dispose it, so its handle is closed before
+            // the exception leaves.
+            try
+            {
+                // The buffer covers every fixed header field read below. Files down to 0x1700 bytes
+                // are accepted, and the part of the buffer they do not fill stays zero.
+                byte[] head = new byte[0x971A];
+                int got = ReadFully(_file, 0, head, head.Length);
+                if (got < 0x1700)
+                    throw new InvalidDataException("file too small to be a package");
 
-            Magic = Encoding.ASCII.GetString(head, 0, 4);
-            if (Magic != "CON " && Magic != "LIVE" && Magic != "PIRS")
-                throw new InvalidDataException("not an Xbox 360 package");
+                Magic = Encoding.ASCII.GetString(head, 0, 4);
+                if (Magic != "CON " && Magic != "LIVE" && Magic != "PIRS")
+                    throw new InvalidDataException("not an Xbox 360 package");
 
-            long headerSize = BE32(head, 0x0340);
-            ContentType = BE32(head, 0x0344);
-            TitleId = BE32(head, 0x0360);
-            if (BE32(head, 0x03A9) != 0)
-                throw new InvalidDataException("SVOD packages are not supported");
+                long headerSize = BE32(head, 0x0340);
+                ContentType = BE32(head, 0x0344);
+                TitleId = BE32(head, 0x0360);
+                if (BE32(head, 0x03A9) != 0)
+                    throw new InvalidDataException("SVOD packages are not supported");
 
-            byte volFlags = head[0x037B];
-            _readOnly = (volFlags & 1) != 0;
-            _rootActive = (volFlags & 2) != 0;
-            // The file-table block count is little-endian, unlike the big-endian header fields
-            // around it.
-            _fileTableCount = head[0x037C] | head[0x037D] << 8;
-            _fileTableBlock = LE24(head, 0x037E);
-            _totalBlocks = BE32(head, 0x0395);
-            DisplayName = Utf16BE(head, 0x0411, 0x100);
+                byte volFlags = head[0x037B];
+                _readOnly = (volFlags & 1) != 0;
+                _rootActive = (volFlags & 2) != 0;
+                // The file-table block count is little-endian, unlike the big-endian header fields
+                // around it.
+                _fileTableCount = head[0x037C] | head[0x037D] << 8;
+                _fileTableBlock = LE24(head, 0x037E);
+                _totalBlocks = BE32(head, 0x0395);
+                DisplayName = Utf16BE(head, 0x0411, 0x100);
 
-            // Read-only packages keep one copy of each hash table and the others keep two. Worked:
-            // read-only gives _step0 171 and _step1 29071 (28900 + 171); otherwise they are 172
-            // and 29242.
-            _blocksPerHashTable = _readOnly ? 1 : 2;
-            _step0 = L0 + _blocksPerHashTable;
-            _step1 = L1 + 171 * _blocksPerHashTable;
-            // Data starts at the header size rounded up to a whole block, so 0x971A becomes
-            // 0xA000.
-            _base = (headerSize + Block - 1) & ~(long)(Block - 1);
+                // Read-only packages keep one copy of each hash table and the others keep two. Worked:
+                // read-only gives _step0 171 and _step1 29071 (28900 + 171); otherwise they are 172
+                // and 29242.
+                _blocksPerHashTable = _readOnly ? 1 : 2;
+                _step0 = L0 + _blocksPerHashTable;
+                _step1 = L1 + 171 * _blocksPerHashTable;
+                // Data starts at the header size rounded up to a whole block, so 0x971A becomes
+                // 0xA000.
+                _base = (headerSize + Block - 1) & ~(long)(Block - 1);
+            }
+            catch
+            {
+                _file.Dispose();
+                throw;
+            }
         }
 
         public bool IsDlc { get { return ContentType == 0x00000002; } }
@@ -143,7 +153,8 @@ namespace Cymebex.XContent
             if (_tables.TryGetValue(offset, out t))
                 return t;
             t = new byte[Block];
-            ReadFully(_file, offset, t, Block);
+            if (ReadFully(_file, offset, t, Block) != Block)
+                throw new InvalidDataException("package file is cut short");
             _tables[offset] = t;
             return t;
         }
@@ -195,10 +206,14 @@ namespace Cymebex.XContent
             int block = _fileTableBlock;
             byte[] b = new byte[Block];
             // Each file-table block holds 64 entries of 64 bytes. A zero first byte ends that
-            // block's entries but not the walk along the chain.
+            // block's entries but not the walk along the chain. Parent links count every slot, so
+            // the slots left empty are kept as nameless folders, which nothing unpacks.
             for (int n = 0; n < _fileTableCount; n++)
             {
-                ReadFully(_file, BlockOffset(block), b, Block);
+                while (list.Count < n * 0x40)
+                    list.Add(new StfsEntry { Name = "", IsDirectory = true });
+                if (ReadFully(_file, BlockOffset(block), b, Block) != Block)
+                    throw new InvalidDataException("package file is cut short");
                 for (int i = 0; i < 0x40; i++)
                 {
                     int o = i * 0x40;
@@ -245,8 +260,8 @@ namespace Cymebex.XContent
         public byte[] ReadFile(StfsEntry e)
         {
             // Worked: 5000 bytes are read as 4096 then 904, using two blocks. A chain that ends
-            // early, or a block count different from AllocatedBlocks, throws rather than returning
-            // partial data.
+            // early, a package file cut short, or a block count different from AllocatedBlocks,
+            // throws rather than returning partial data.
             byte[] data = new byte[e.Length];
             long written = 0;
             long remaining = e.Length;
@@ -255,7 +270,8 @@ namespace Cymebex.XContent
             while (remaining > 0 && block != EndOfChain)
             {
                 int chunk = (int)Math.Min(Block, remaining);
-                ReadFully(_file, BlockOffset(block), data, chunk, (int)written);
+                if (ReadFully(_file, BlockOffset(block), data, chunk, (int)written) != chunk)
+                    throw new InvalidDataException("package file is cut short");
                 written += chunk;
                 remaining -= chunk;
                 n++;

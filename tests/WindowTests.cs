@@ -68,19 +68,30 @@ namespace Cymebex.XContent.Tests
                              + "Load the squads from the game's squad menu.", status.Text);
                 Assert.True(File.Exists(Path.Combine(root, "0000000000000000", "454108E4", "00000002", "kits.dlc", "kit", "a.bin")));
 
-                // The save-folder box is entered and left: the rows are scanned against it again.
+                // The save-folder box entered and left unchanged keeps the ticks: the failed row,
+                // unticked, is not tried again.
+                list.Items[0].Checked = false;
                 rootBox.Focus();
                 Pump();
                 list.Focus();
                 Pump();
-                Assert.Equal(new[] { "Ready", again, other, again, tiny, video }, Statuses(list));
+                Field<Button>(form, "_install").PerformClick();
+                Assert.Equal("Installed 0 package(s). ", status.Text);
 
+                // A save folder changed and left: the rows are scanned against it again.
                 rootBox.Focus();
                 Pump();
                 rootBox.Text = NewFolder();
                 list.Focus();
                 Pump();
                 Assert.Equal(new[] { "Ready", "Ready", other, "Ready", tiny, video }, Statuses(list));
+
+                rootBox.Focus();
+                Pump();
+                rootBox.Text = root;
+                list.Focus();
+                Pump();
+                Assert.Equal(new[] { "Ready", again, other, again, tiny, video }, Statuses(list));
             }
         }
     }
