@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -36,7 +37,7 @@ namespace Cymebex.XContent
             AttachConsole(ATTACH_PARENT_PROCESS);
 
             string root = Installer.DefaultRoot;
-            var targets = new System.Collections.Generic.List<string>();
+            var targets = new List<string>();
             for (int i = 1; i < args.Length; i++)
             {
                 // A trailing --root with no value falls through and is treated as a target.
@@ -74,10 +75,10 @@ namespace Cymebex.XContent
                             }
                             // The same constant goes to Install and PackageFolder, so the printed
                             // folder matches where files were written.
-                            int count = Installer.Install(root, pkg, 12771850921608919742ul);
+                            int count = Installer.Install(root, pkg, Installer.DefaultProfileXuid);
                             Console.WriteLine("OK    {0} [{1}] {2} files -> {3}",
                                 Path.GetFileName(path), Installer.KindLabel(pkg), count,
-                                Installer.PackageFolder(root, pkg, 12771850921608919742ul));
+                                Installer.PackageFolder(root, pkg, Installer.DefaultProfileXuid));
                             done++;
                         }
                     }
