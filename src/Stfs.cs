@@ -116,7 +116,7 @@ namespace Cymebex.XContent
                 if (index < stride) break;
                 stride *= L0;
             }
-            return _base + (extra << 12);
+            return _base + extra * Block;
         }
 
         /// <summary>
@@ -177,17 +177,17 @@ namespace Cymebex.XContent
         private int NextBlock(long index)
         {
             long offset = 0;
-            long l0 = _base + (HashBlockNumber(index, 0) << 12);
+            long l0 = _base + HashBlockNumber(index, 0) * Block;
             if (!_readOnly)
             {
                 if (_rootActive)
                     offset = Block;
                 if (_totalBlocks > L0)
                 {
-                    long l1 = _base + (HashBlockNumber(index, 1) << 12);
+                    long l1 = _base + HashBlockNumber(index, 1) * Block;
                     if (_totalBlocks > L1)
                     {
-                        long l2 = _base + (HashBlockNumber(index, 2) << 12);
+                        long l2 = _base + HashBlockNumber(index, 2) * Block;
                         uint e2 = Info(Table(l2 + offset), (index / L1) % L0);
                         offset = (e2 & 0x40000000) != 0 ? Block : 0;
                     }
