@@ -254,7 +254,7 @@ namespace Cymebex.XContent
                 parts.Insert(0, entries[i].Name);
                 i = entries[i].Parent;
             }
-            return string.Join("\\", parts.ToArray());
+            return string.Join("\\", parts);
         }
 
         public byte[] ReadFile(StfsEntry e)
@@ -263,14 +263,14 @@ namespace Cymebex.XContent
             // early, a package file cut short, or a block count different from AllocatedBlocks,
             // throws rather than returning partial data.
             byte[] data = new byte[e.Length];
-            long written = 0;
+            int written = 0;
             long remaining = e.Length;
             int block = e.StartBlock;
             int n = 0;
             while (remaining > 0 && block != EndOfChain)
             {
                 int chunk = (int)Math.Min(Block, remaining);
-                if (ReadFully(_file, BlockOffset(block), data, chunk, (int)written) != chunk)
+                if (ReadFully(_file, BlockOffset(block), data, chunk, written) != chunk)
                     throw new InvalidDataException("package file is cut short");
                 written += chunk;
                 remaining -= chunk;
@@ -307,7 +307,7 @@ namespace Cymebex.XContent
         }
 
         /// <summary>Reads up to count bytes; returns how many were read.</summary>
-        private static int ReadFully(FileStream f, long offset, byte[] buf, int count, long bufOffset = 0)
+        private static int ReadFully(FileStream f, long offset, byte[] buf, int count, int bufOffset = 0)
         {
             // Read can return fewer bytes than asked, so this loops until count or end of file.
             // Callers get a short count, not an exception.
@@ -315,7 +315,7 @@ namespace Cymebex.XContent
             int total = 0;
             while (total < count)
             {
-                int n = f.Read(buf, (int)bufOffset + total, count - total);
+                int n = f.Read(buf, bufOffset + total, count - total);
                 if (n <= 0) break;
                 total += n;
             }
